@@ -1,0 +1,9 @@
+namespace Evvovik.Discovery
+{
+	class Program
+	{
+		public static void Main(string[] args)
+		{
+		}
+	}
+}
