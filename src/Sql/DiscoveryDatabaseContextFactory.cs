@@ -1,11 +1,11 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Design;
 
 namespace Evvovik.Discovery.Sql
 {
-    internal class DiscoveryDatabaseContextFactory : IDbContextFactory<DiscoveryDatabaseContext>
+    internal class DiscoveryDatabaseContextFactory : IDesignTimeDbContextFactory<DiscoveryDatabaseContext>
     {
-        public DiscoveryDatabaseContext Create(DbContextFactoryOptions options)
+        public DiscoveryDatabaseContext CreateDbContext(string[] args)
         {
             var builder = new DbContextOptionsBuilder<DiscoveryDatabaseContext>();
 
