@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using JetBrains.Annotations;
 using Microsoft.Extensions.Logging;
 using Evvovik.Discovery.Configuration;
-using Evvovik.Diagnostics;
 using Evvovik.Threading;
 
 namespace Evvovik.Discovery
