@@ -122,9 +122,7 @@ namespace Evvovik.Discovery
 
             try
             {
-                Version parsedVersion;
-
-                if (Version.TryParse(version, out parsedVersion))
+                if (Version.TryParse(version, out var parsedVersion))
                     return parsedVersion.Major != 2;
 
                 return true;
@@ -138,12 +136,10 @@ namespace Evvovik.Discovery
 
         public async Task<List<IRegistrationServerEndpoint>> GetAnotherServers(CancellationToken cancellationToken = default(CancellationToken))
         {
-            List<IRegistrationServerEndpoint> otherServers = await GetEndpoints(Command.DiscoverAnotherServer,
+            return await GetEndpoints(Command.DiscoverAnotherServer,
                 Command.AcknowledgeAnotherServer,
                 _webApiSettings,
                 cancellationToken);
-
-            return otherServers;
         }
 
         public virtual void Dispose()
